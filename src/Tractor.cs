@@ -29,7 +29,7 @@ namespace Tractor
 
             // Applies every Harmony patch in this assembly under the plugin GUID as the Harmony
             // id.
-            Harmony harmony = Harmony.CreateAndPatchAll(Assembly.GetExecutingAssembly(), PluginGuid);
+            new Harmony(PluginGuid).PatchAll(Assembly.GetExecutingAssembly());
         }
 
         /// <summary>

@@ -111,10 +111,10 @@ public static class ZdoEditor
             if (storedHashes.Contains(pair.Key) || HasKeyRow(rows, pair.Key)) continue;
             ZdoKnownKey known = pair.Value;
             // The placeholder shows the type's default text, for example "0, 0, 0, 1" for a
-            // quaternion, and is marked unresolved until a value is written.
+            // quaternion, and is marked missing until a value is written.
             rows.Add(new ZdoKeyRow(known.Type, known.Hash, known.Name,
                 GetDefaultKeyText(known.Type, known.IsBool), known.IsBool,
-                isUnresolved: true));
+                isMissing: true));
         }
     }
     /// <summary>
@@ -135,9 +135,9 @@ public static class ZdoEditor
         for (int i = 0; i < rows.Count; i++)
         {
             ZdoKeyRow row = rows[i];
-            // Native rows and the connection share hash 0, and unresolved rows are guesses, so
+            // Native rows and the connection share hash 0, and missing rows are guesses, so
             // none of them may enter the map.
-            if (row.IsNative || row.Type == ZdoKeyType.Connection || row.IsUnresolved || keys.ContainsKey(row.Hash)) continue;
+            if (row.IsNative || row.Type == ZdoKeyType.Connection || row.IsMissing || keys.ContainsKey(row.Hash)) continue;
             // A hidden key must stay gone, not come back the next time around.
             if (hiddenHashes != null && hiddenHashes.Contains(row.Hash)) continue;
             keys.Add(row.Hash, new ZdoKnownKey(row.Name, row.Hash, row.Type, row.IsBool));
@@ -192,7 +192,7 @@ public static class ZdoEditor
             if (storedHashes.Contains(key.Hash)) continue;
             rows.Add(new ZdoKeyRow(key.Type, key.Hash, key.Name,
                 GetDefaultKeyText(key.Type, key.IsBool), key.IsBool,
-                isUnresolved: true));
+                isMissing: true));
         }
     }
 

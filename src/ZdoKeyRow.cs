@@ -21,6 +21,10 @@ namespace Tractor
         public string ValueText { get; set; }
         public bool IsMissing { get; set; }
         /// <summary>
+        /// Position and rotation rows, read from the ZDO itself rather than from a stored key.
+        /// </summary>
+        public bool IsNative { get; }
+        /// <summary>
         /// Connection keys can never be edited; every other type can, including rows marked
         /// missing.
         /// </summary>
@@ -64,7 +68,7 @@ namespace Tractor
         /// The five-argument constructor passes isMissing as false, so only this overload can
         /// create a missing row.
         /// </summary>
-        public ZdoKeyRow(ZdoKeyType type, int hash, string name, string valueText, bool isBool, bool isMissing)
+        public ZdoKeyRow(ZdoKeyType type, int hash, string name, string valueText, bool isBool, bool isMissing, bool isNative = false)
         {
             Type = type;
             Hash = hash;
@@ -72,6 +76,7 @@ namespace Tractor
             ValueText = valueText;
             IsBool = isBool;
             IsMissing = isMissing;
+            IsNative = isNative;
         }
     }
 }
