@@ -32,7 +32,6 @@ public abstract class HostTest : IDisposable
 
     public void Dispose()
     {
-        Run("key Escape");
         foreach (ConfigEntryBase entry in Host.Config.Values) entry.BoxedValue = entry.DefaultValue;
         Host.World.Destroy();
         Directory.Delete(ConfigPath, true);
