@@ -31,6 +31,7 @@ public class Host
     public Host(string configPath)
     {
         Paths.ConfigPath = Path.GetFullPath(configPath);
+        Directory.CreateDirectory(Paths.ConfigPath);
         World = new World();
         Chainloader.LoadPlugins(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "Tractor.dll")));
     }

@@ -54,7 +54,6 @@ namespace BepInEx.Bootstrap
             {
                 BepInPlugin info = type.GetCustomAttribute<BepInPlugin>();
                 if (info == null || PluginInfos.ContainsKey(info.GUID)) continue;
-                Directory.CreateDirectory(Paths.ConfigPath);
                 var host = new GameObject("BepInEx_Manager");
                 PluginInfos[info.GUID] = (BaseUnityPlugin)host.AddComponent(type);
             }

@@ -116,6 +116,14 @@ namespace TMPro
             if (gameObject.activeInHierarchy) onEndEdit.Invoke(_text);
         }
 
+        // A field that is hidden loses its focus and ends its edit.
+        internal override void OnDisabled()
+        {
+            if (_focused != this) return;
+            _focused = null;
+            onEndEdit.Invoke(_text);
+        }
+
         public void MoveTextStart(bool shift) { }
         public void MoveTextEnd(bool shift) { }
     }

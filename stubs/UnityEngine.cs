@@ -76,7 +76,17 @@ namespace UnityEngine
         public Transform transform => (Transform)_components[0];
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool value) => _activeSelf = value;
+        // Hiding an object disables its components and those of its children.
+        public void SetActive(bool value)
+        {
+            bool wasActive = activeInHierarchy;
+            _activeSelf = value;
+            if (!wasActive || activeInHierarchy) return;
+            foreach (GameObject o in Tree(true).ToList())
+            {
+                foreach (Component c in o._components) c.OnDisabled();
+            }
+        }
 
         private void Attach(Component component)
         {
@@ -202,6 +212,8 @@ namespace UnityEngine
         }
 
         internal virtual void OnCloned() { }
+
+        internal virtual void OnDisabled() { }
     }
 
     public class Behaviour : Component

@@ -8,7 +8,8 @@ using Xunit;
 namespace Tractor.Tests;
 
 // Each test runs in a fresh world with a fresh config folder; the plug-in itself is loaded once a
-// process, so the settings it bound are put back to their defaults after each test.
+// process, so its .cfg stays where the first test's loader put it, with every setting put back to
+// its default after each test.
 public abstract class HostTest : IDisposable
 {
     protected readonly string ConfigPath = Path.Combine(Path.GetTempPath(), "tractor-tests", Guid.NewGuid().ToString("N"));
@@ -32,8 +33,9 @@ public abstract class HostTest : IDisposable
 
     public void Dispose()
     {
-        foreach (ConfigEntryBase entry in Host.Config.Values) entry.BoxedValue = entry.DefaultValue;
         Host.World.Destroy();
         Directory.Delete(ConfigPath, true);
+        foreach (ConfigEntryBase entry in Host.Config.Values) entry.BoxedValue = entry.DefaultValue;
+        Host.Config.Save();
     }
 }
