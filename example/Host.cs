@@ -38,8 +38,10 @@ public class Host
 
     public static ConfigFile Config => Chainloader.PluginInfos[PluginGuid].Config;
 
-    private GameObject Panel => Hud.instance.m_rootObject.transform.Children().Select(t => t.gameObject)
-        .FirstOrDefault(o => o.name == "Tractor.Panel" && o.activeSelf);
+    private GameObject Panel => ShownOnHud("Tractor.Panel");
+
+    private static GameObject ShownOnHud(string name) => Hud.instance.m_rootObject.transform.Cast<Transform>()
+        .Select(t => t.gameObject).FirstOrDefault(o => o.name == name && o.activeSelf);
 
     // Runs one command and its frame, and returns the screen.
     public string Run(string line)
@@ -74,8 +76,7 @@ public class Host
             case "click":
                 return Click(rest);
             case "clickout":
-                return Press(Hud.instance.m_rootObject.transform.Children().Select(t => t.gameObject)
-                    .FirstOrDefault(o => o.name == "Tractor.Backdrop" && o.activeSelf)?.GetComponent<Button>());
+                return Press(ShownOnHud("Tractor.Backdrop")?.GetComponent<Button>());
             case "row":
                 return Press(FindRow(rest)?.GetComponent<Button>());
             case "star":
@@ -166,9 +167,10 @@ public class Host
 
     private string Click(string rest)
     {
-        string[] parts = rest.Split(' ');
-        int nth = parts.Length > 1 && int.TryParse(parts[^1], out int n) ? n : 1;
-        string label = nth > 1 || parts.Length > 1 && int.TryParse(parts[^1], out _) ? string.Join(" ", parts[..^1]) : rest;
+        int space = rest.LastIndexOf(' ');
+        string label = rest;
+        if (space < 0 || !int.TryParse(rest.Substring(space + 1), out int nth)) nth = 1;
+        else label = rest.Substring(0, space);
         Button button = Buttons().Where(b => LabelOf(b) == label).Skip(nth - 1).FirstOrDefault();
         return button ? Press(button) : "no button " + rest;
     }
@@ -218,7 +220,7 @@ public class Host
     private IEnumerable<GameObject> Rows()
     {
         RectTransform content = Panel?.GetComponentInChildren<ScrollRect>()?.content;
-        return content ? content.Children().Select(t => t.gameObject).Where(o => o.activeSelf) : Enumerable.Empty<GameObject>();
+        return content ? content.Cast<Transform>().Select(t => t.gameObject).Where(o => o.activeSelf) : Enumerable.Empty<GameObject>();
     }
 
     // What looking at the object tells: its ZDO's values and its components' live fields.
@@ -316,10 +318,4 @@ public class Host
         screen.Append($"\nposition: {Format(position.x)}, {Format(position.y)} | background: {panel.GetComponent<Image>().sprite.name}\n");
         return screen.ToString();
     }
-}
-
-public static class TransformExtensions
-{
-    public static IEnumerable<Transform> Children(this Transform transform) =>
-        Enumerable.Range(0, transform.childCount).Select(transform.GetChild);
 }

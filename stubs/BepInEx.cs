@@ -190,9 +190,10 @@ namespace BepInEx.Configuration
             foreach (string raw in File.ReadAllLines(ConfigFilePath))
             {
                 string line = raw.Trim();
+                int equals = line.IndexOf('=');
                 if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2);
-                else if (line.Length > 0 && line[0] != '#' && line.IndexOf('=') > 0)
-                    _fileValues[(section, line.Substring(0, line.IndexOf('=')).Trim())] = line.Substring(line.IndexOf('=') + 1).Trim();
+                else if (equals > 0 && line[0] != '#')
+                    _fileValues[(section, line.Substring(0, equals).Trim())] = line.Substring(equals + 1).Trim();
             }
         }
 
@@ -227,11 +228,7 @@ namespace BepInEx.Configuration
         {
             value = null;
             text = text.Trim();
-            if (type.IsEnum)
-            {
-                if (!Enum.TryParse(type, text, true, out value) || !Enum.IsDefined(type, value)) return false;
-                return true;
-            }
+            if (type.IsEnum) return Enum.TryParse(type, text, true, out value) && Enum.IsDefined(type, value);
             if (type == typeof(Vector2))
             {
                 string[] parts = text.Split(',');

@@ -201,15 +201,11 @@ namespace UnityEngine.UI
                 }
             }
 
-            for (int i = 0; i < layoutRoot.childCount; i++)
-            {
-                if (layoutRoot.GetChild(i) is RectTransform child) ForceRebuildLayoutImmediate(child);
-            }
+            foreach (RectTransform child in layoutRoot.OfType<RectTransform>()) ForceRebuildLayoutImmediate(child);
         }
 
         private static List<RectTransform> ActiveChildren(RectTransform parent) =>
-            Enumerable.Range(0, parent.childCount).Select(parent.GetChild).OfType<RectTransform>()
-                .Where(c => c.gameObject.activeSelf).ToList();
+            parent.OfType<RectTransform>().Where(c => c.gameObject.activeSelf).ToList();
 
         private static float PreferredHeight(RectTransform rect)
         {

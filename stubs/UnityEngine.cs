@@ -1,6 +1,7 @@
 // Stand-in for Unity's engine core (UnityEngine): objects and their destroyed-is-null test,
 // game objects, components, transforms and the vector math the plug-in uses. Nothing is drawn.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -118,7 +119,7 @@ namespace UnityEngine
         {
             if (!includeInactive && !activeInHierarchy) yield break;
             yield return this;
-            foreach (Transform child in transform.Children)
+            foreach (Transform child in transform)
             {
                 foreach (GameObject o in child.gameObject.Tree(includeInactive)) yield return o;
             }
@@ -162,7 +163,7 @@ namespace UnityEngine
                 copy._components.Add(clone);
                 map[component] = clone;
             }
-            foreach (Transform child in transform.Children)
+            foreach (Transform child in transform)
             {
                 child.gameObject.CloneTree(map).transform.SetParent(copy.transform, false);
             }
@@ -235,7 +236,7 @@ namespace UnityEngine
         public static void ForceUpdateCanvases() => UI.LayoutRebuilder.RebuildAll();
     }
 
-    public class Transform : Component
+    public class Transform : Component, IEnumerable
     {
         private Transform _parent;
         private List<Transform> _children = new List<Transform>();
@@ -243,7 +244,8 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
 
-        internal IEnumerable<Transform> Children => _children.ToArray();
+        // Enumerates the children as they are when it starts.
+        public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
         public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
 
