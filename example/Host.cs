@@ -56,6 +56,7 @@ public class Host
 
     private string Apply(string command, string rest)
     {
+        if (command is "hover" or "face" or "destroy" && rest.Length > 0 && !World.Objects.ContainsKey(rest)) return "no object " + rest;
         switch (command)
         {
             case "": return null;
@@ -135,7 +136,7 @@ public class Host
         Time.unscaledTime += 0.5f;
         ZInput.SetFrame(_pressed, _held, _buttons, _wheel);
         World.Player.Update();
-        World.Player.GetComponent<PlayerController>().TakeInput();
+        World.Player.GetComponent<PlayerController>().FixedUpdate();
         GameCamera.instance.UpdateMouseCapture();
         GameCamera.instance.UpdateFreeFly();
         Chat.instance.Update();
@@ -268,6 +269,8 @@ public class Host
         _ => Convert.ToString(value, CultureInfo.InvariantCulture)
     };
 
+    private static string YesNo(bool value) => value ? "yes" : "no";
+
     public string Screen()
     {
         var uis = new List<string>();
@@ -279,7 +282,7 @@ public class Host
         var screen = new StringBuilder();
         screen.Append($"game: cursor {(ZCursor.Visible && ZCursor.LockState == CursorLockMode.None ? "visible" : "locked")}");
         screen.Append($" | open: {(uis.Count > 0 ? string.Join(",", uis) : "-")}");
-        screen.Append($" | input: {(World.Player.m_tookInput ? "yes" : "no")}");
+        screen.Append($" | input: {YesNo(World.Player.m_tookInput)}/{YesNo(World.Player.GetComponent<PlayerController>().m_tookInput)}");
         screen.Append($" | free-fly: {(GameCamera.instance.m_freeFlyFrame == Time.frameCount ? "moved" : "held")}");
         screen.Append($" | wheel: {Format(ZInput.GetMouseScrollWheel())}\n");
         GameObject panel = Panel;

@@ -362,6 +362,11 @@ public class Player : MonoBehaviour
 
 public class PlayerController : MonoBehaviour
 {
+    public bool m_tookInput;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void FixedUpdate() => m_tookInput = TakeInput();
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TakeInput() => true;
 }

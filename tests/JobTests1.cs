@@ -20,7 +20,7 @@ public class JobTests1 : HostTest
 
         // With the panel closed the patched game methods still run their own code.
         string screen = Run("key Escape Tab F5 M Return");
-        Assert.Contains("game: cursor locked | open: menu,inventory,console,map,chat | input: yes | free-fly: moved", screen);
+        Assert.Contains("game: cursor locked | open: menu,inventory,console,map,chat | input: yes/yes | free-fly: moved", screen);
         Assert.Contains("wheel: 2", Run("scroll 2"));
         Assert.Contains(Host.PluginGuid, Harmony.GetPatchInfo(typeof(Menu).GetMethod("Update")).Owners);
         Assert.Contains(Host.PluginGuid, Harmony.GetPatchInfo(typeof(Player).GetMethod("Update")).Owners);
@@ -73,15 +73,17 @@ public class JobTests1 : HostTest
     public void Job05_WhileOpen_GameInputIsHeld()
     {
         Open("lantern1");
-        Assert.Contains("game: cursor visible | open: - | input: no | free-fly: held", Run("key Tab F5 M Return"));
+        Assert.Contains("game: cursor visible | open: - | input: no/no | free-fly: held", Run("key Tab F5 M Return"));
         Assert.Contains("wheel: 0\n", Run("scroll 2"));
         // Escape closes the panel without opening the menu on that frame.
         string screen = Run("key Escape");
         Assert.Contains("open: - |", screen);
         Assert.Contains("panel: closed", screen);
         screen = Run("key Escape Tab F5 M Return");
-        Assert.Contains("game: cursor locked | open: menu,inventory,console,map,chat | input: yes | free-fly: moved", screen);
+        Assert.Contains("game: cursor locked | open: menu,inventory,console,map,chat | input: yes/yes | free-fly: moved", screen);
         Assert.Contains("wheel: 2\n", Run("scroll 2"));
+        Open("lantern1");
+        Assert.Contains("input: yes/yes | free-fly: moved", Run("set _Global isModEnabled false", "key Tab"));
     }
 
     [Fact]
