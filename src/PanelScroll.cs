@@ -15,7 +15,7 @@ public sealed class PanelScroll : MonoBehaviour, IScrollHandler
         if (!ScrollRect || !ScrollRect.content || !ScrollRect.viewport) return;
 
         // Only the sign counts, so one event moves one notch whatever its size.
-        float notch = Mathf.Sign(eventData.scrollDelta.y);
+        float notch = System.Math.Sign(eventData.scrollDelta.y);
         if (notch == 0f) return;
 
         float overflow = ScrollRect.content.rect.height - ScrollRect.viewport.rect.height;

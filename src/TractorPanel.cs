@@ -692,6 +692,8 @@ public static class TractorPanel {
   private static void RefreshRowValues() {
     for (int i = 0; i < _rows.Count; i++)
       if (_rows[i].Row.activeSelf) _rows[i].RefreshValue();
+    // The info line counts the keys not set and the overrides, which an apply or reset changes.
+    UpdateInfo(_target.Zdo);
   }
 
   // Component-wide bulk apply is only offered for fields.
@@ -801,6 +803,7 @@ public static class TractorPanel {
         _valueInput.SetTextWithoutNotify(_selectedKey.ValueText);
         RefreshRowValues();
         UpdateEditorState();
+        UpdateSelectedLabel();
       }
       ReportBulk(applied, candidates, bulkError, scope, "same-prefab");
     } else if (_selectedField is not null) {
@@ -808,6 +811,7 @@ public static class TractorPanel {
       if (bulkError is null) {
         _valueInput.SetTextWithoutNotify(_selectedField.ValueText);
         RefreshRowValues();
+        UpdateSelectedLabel();
       }
       ReportBulk(applied, candidates, bulkError, scope, matchComponent ? "same-component" : "same-prefab");
     } else {

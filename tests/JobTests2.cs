@@ -66,6 +66,12 @@ public class JobTests2 : HostTest
         Assert.Contains("radius \"256\"", Run("type radius 500", "enter"));
         Assert.Contains("bulkRadius = 256", File.ReadAllText(Host.Config.ConfigFilePath));
         Assert.Contains("radius \"256\"", Run("type radius abc", "blur"));
+
+        // The info line counts the override the field bulk made; without auto-apply the key bulk alone
+        // sets 'wick', and the selected label follows.
+        string screen = Run("set Panel autoApply false", "row wick", "click Radius");
+        Assert.Contains("  |  7 fields  |  1 overrides  |", screen);
+        Assert.Contains("selected: Key: wick\n", screen);
     }
 
     [Fact]
