@@ -702,13 +702,13 @@ public static class TractorPanel {
     // reset.
     bool hasEditable = _selectedKey is not null ? _selectedKey.CanEdit : _selectedField is not null;
     bool canReset = _selectedKey is not null ? _selectedKey.CanRemove : _selectedField is not null;
-    bool isZoneShared = _selectedField is not null;
+    bool canMatchComponent = _selectedField is not null;
     if (_applyButton) _applyButton.interactable = hasEditable;
     if (_resetButton) _resetButton.interactable = canReset;
     if (_radiusPrefabButton) _radiusPrefabButton.interactable = hasEditable;
     if (_sectorPrefabButton) _sectorPrefabButton.interactable = hasEditable;
-    if (_radiusComponentButton) _radiusComponentButton.interactable = hasEditable && isZoneShared;
-    if (_sectorComponentButton) _sectorComponentButton.interactable = hasEditable && isZoneShared;
+    if (_radiusComponentButton) _radiusComponentButton.interactable = hasEditable && canMatchComponent;
+    if (_sectorComponentButton) _sectorComponentButton.interactable = hasEditable && canMatchComponent;
     if (_valueInput) _valueInput.interactable = hasEditable;
   }
 

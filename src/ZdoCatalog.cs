@@ -195,7 +195,7 @@ public static class ZdoCatalog
                     }
 
                     // parts[1] is the class name for both C and K lines.
-                    string type = parts[1];
+                    string className = parts[1];
 
                     if (parts[0] == "C")
                     {
@@ -204,7 +204,7 @@ public static class ZdoCatalog
                                 new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
                             : Array.Empty<string>();
                         // A repeated C line for a class replaces its earlier base list.
-                        _classBases[type] = bases;
+                        _classBases[className] = bases;
                         continue;
                     }
 
@@ -221,10 +221,10 @@ public static class ZdoCatalog
                         continue;
                     }
 
-                    if (!_classKeys.TryGetValue(type, out List<ZdoKnownKey> keys))
+                    if (!_classKeys.TryGetValue(className, out List<ZdoKnownKey> keys))
                     {
                         keys = new List<ZdoKnownKey>();
-                        _classKeys.Add(type, keys);
+                        _classKeys.Add(className, keys);
                     }
 
                     // Keys keep file order within a class. Duplicate hashes in one class are all

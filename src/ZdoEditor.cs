@@ -451,8 +451,8 @@ public static class ZdoEditor
             return 0;
         }
 
-        ZDO target1 = target.Zdo;
-        if (target1 == null)
+        ZDO targetZdo = target.Zdo;
+        if (targetZdo == null)
         {
             error = "Target ZDO is gone.";
             return 0;
@@ -463,7 +463,7 @@ public static class ZdoEditor
             return 0;
         }
 
-        List<ZDO> candidates = GetCandidates(target1, zoneOnly, PluginConfig.BulkRadius.Value);
+        List<ZDO> candidates = GetCandidates(targetZdo, zoneOnly, PluginConfig.BulkRadius.Value);
         int applied = 0;
         string componentName = row.ComponentType.Name;
         // The per-component flag hash is computed once here, where TryApplyField sets the flag by
@@ -480,7 +480,7 @@ public static class ZdoEditor
                 GameObject prefab = ZNetScene.instance.GetPrefab(zdo.GetPrefab());
                 if (!prefab || !FindComponent(prefab, row.ComponentType)) continue;
             }
-            else if (zdo.GetPrefab() != target1.GetPrefab()) continue;
+            else if (zdo.GetPrefab() != targetZdo.GetPrefab()) continue;
 
             candidateCount++;
             Claim(zdo);
@@ -495,7 +495,7 @@ public static class ZdoEditor
 
             // Only the target's row is updated, identified by uid, because the table shows just
             // that object.
-            if (zdo.m_uid == target1.m_uid)
+            if (zdo.m_uid == targetZdo.m_uid)
             {
                 row.HasOverride = true;
                 row.ValueText = FormatFieldValue(zdoValue);

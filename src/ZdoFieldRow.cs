@@ -71,9 +71,9 @@ namespace Tractor
             {
                 go = asGo;
             }
-            else if (value is ItemDrop id && id)
+            else if (value is ItemDrop item && item)
             {
-                go = id.gameObject;
+                go = item.gameObject;
             }
 
             // Unity's bool conversion treats destroyed objects as null, so stale references also
