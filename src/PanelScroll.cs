@@ -23,9 +23,9 @@ public sealed class PanelScroll : MonoBehaviour, IScrollHandler
         // zero.
         if (overflow <= 0f) return;
 
-        // Converts rows to a normalized step: 3 rows × (20 + 2) = 66 px over a 660 px overflow
+        // Converts rows to a normalized step: 3 rows × (24 + 2) = 78 px over a 780 px overflow
         // gives 0.1.
-        float step = RowsPerNotch * (TractorPanel.RowHeight + 2f) / overflow;
+        float step = RowsPerNotch * (TractorPanel.RowHeight + TractorPanel.RowSpacing) / overflow;
         ScrollRect.verticalNormalizedPosition = Mathf.Clamp01(ScrollRect.verticalNormalizedPosition + notch * step);
     }
 }

@@ -53,7 +53,7 @@ public static class TractorPanel {
   private const float ShortcutCooldownSeconds = 0.25f;
   private static readonly Color ScopeTextColor = new(0.85f, 0.85f, 0.85f, 1f);
 
-  public static bool IsOpen => (bool)_panel && _panel.activeSelf;
+  public static bool IsOpen => _panel && _panel.activeSelf;
   public static bool WasClosedThisFrame => _closedFrame == Time.frameCount;
 
   // Hotkey: open for the hovered object, or close if already open. A short debounce stops
@@ -318,7 +318,7 @@ public static class TractorPanel {
 
   private static void CreateToolbarRow() {
     GameObject row = UI.CreateRow(_panel.transform, "Toolbar.Row", Style.FontSize(30f));
-    _filterInput = UI.CreateInputField(row.transform, "Filter keys and fields...", ScrollbarWidth);
+    _filterInput = UI.CreateInputField(row.transform, "Filter keys and fields...", 16f);
     LayoutElement filterLayout = _filterInput.gameObject.AddComponent<LayoutElement>();
     filterLayout.flexibleWidth = 1f;
     filterLayout.minHeight = 28f;
@@ -440,7 +440,7 @@ public static class TractorPanel {
 
   private static void CreateValueRow(Transform parentTransform) {
     GameObject row = UI.CreateRow(parentTransform, "Editor.Value", Style.FontSize(30f));
-    _valueInput = UI.CreateInputField(row.transform, "Select a key or field...", ScrollbarWidth);
+    _valueInput = UI.CreateInputField(row.transform, "Select a key or field...", 16f);
     _valueInput.onFocusSelectAll = true;
     _valueInput.onEndEdit.AddListener(OnValueEndEdit);
     _valueInput.onSubmit.AddListener(OnValueSubmit);
@@ -816,7 +816,6 @@ public static class TractorPanel {
       ReportBulk(applied, candidates, bulkError, scope, matchComponent ? "same-component" : "same-prefab");
     } else {
       SetStatus("Select a key or field first.", true);
-      return;
     }
   }
 

@@ -50,7 +50,7 @@ public static class ZdoEditor
         AddRows(rows, ZdoKeyType.Long, data.Longs, FormatLong);
         // Strings are escaped so multi-line values fit a single-line field, and Unescape reverses
         // this when the text is applied.
-        AddRows(rows, ZdoKeyType.String, data.Strings, value => Escape(value));
+        AddRows(rows, ZdoKeyType.String, data.Strings, Escape);
         AddRows(rows, ZdoKeyType.Bytes, data.ByteArrays, FormatBytes);
 
         ZDOConnection connection = data.Connection;
@@ -74,7 +74,7 @@ public static class ZdoEditor
     }
 
     // Separate so it only runs once.
-    private static readonly int HasFieldsHashCode = "HasFields".GetStableHashCode();
+    private static readonly int HasFieldsHashCode = HasFieldsKey.GetStableHashCode();
     /// <summary>
     /// Joined with a component type name to build a per-component flag key, for example "HasFields"
     /// + "Foo" gives "HasFieldsFoo". TryApplyField and BulkApplyField set that flag along with the
