@@ -692,8 +692,10 @@ public static class TractorPanel {
   private static void RefreshRowValues() {
     for (int i = 0; i < _rows.Count; i++)
       if (_rows[i].Row.activeSelf) _rows[i].RefreshValue();
-    // The info line counts the keys not set and the overrides, which an apply or reset changes.
+    // The info line counts the keys not set and the overrides, and the selected label tells
+    // whether the selection is set or overridden; an apply, reset or bulk copy changes both.
     UpdateInfo(_target.Zdo);
+    UpdateSelectedLabel();
   }
 
   // Component-wide bulk apply is only offered for fields.
@@ -734,7 +736,6 @@ public static class TractorPanel {
     _valueInput.SetTextWithoutNotify(row.ValueText);
     RefreshRowValues();
     UpdateEditorState();
-    UpdateSelectedLabel();
     SetStatus(creatingKey ? "Added '" + row.Name + "'." : storedAsHash ? "Applied '" + row.Name + "' as stable hash " + row.ValueText + "." : "Applied '" + row.Name + "'.");
   }
 
@@ -751,7 +752,6 @@ public static class TractorPanel {
 
     _valueInput.SetTextWithoutNotify(row.ValueText);
     RefreshRowValues();
-    UpdateSelectedLabel();
     SetStatus("Applied '" + row.Name + "'.");
   }
 
@@ -781,7 +781,6 @@ public static class TractorPanel {
     // The row's text after reset reflects the prefab value now in effect.
     _valueInput.SetTextWithoutNotify(row.ValueText);
     RefreshRowValues();
-    UpdateSelectedLabel();
     SetStatus("Reset '" + row.Name + "' to the prefab value.");
   }
 
@@ -803,7 +802,6 @@ public static class TractorPanel {
         _valueInput.SetTextWithoutNotify(_selectedKey.ValueText);
         RefreshRowValues();
         UpdateEditorState();
-        UpdateSelectedLabel();
       }
       ReportBulk(applied, candidates, bulkError, scope, "same-prefab");
     } else if (_selectedField is not null) {
@@ -811,7 +809,6 @@ public static class TractorPanel {
       if (bulkError is null) {
         _valueInput.SetTextWithoutNotify(_selectedField.ValueText);
         RefreshRowValues();
-        UpdateSelectedLabel();
       }
       ReportBulk(applied, candidates, bulkError, scope, matchComponent ? "same-component" : "same-prefab");
     } else {
